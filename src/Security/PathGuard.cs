@@ -43,9 +43,9 @@ namespace implement.Security
             if (!IsSafeRelative(relative)) return false;
             try
             {
-                // The trailing backslash stops a sibling such as "root2" from matching the prefix
+                // The trailing separator stops a sibling such as "root2" from matching the prefix
                 // of "root".
-                string rootFull = Path.GetFullPath(root).TrimEnd('\\') + "\\";
+                string rootFull = Path.GetFullPath(root).TrimEnd('\\') + Path.DirectorySeparatorChar;
                 string candidate = Path.GetFullPath(Path.Combine(rootFull, relative.Replace('/', '\\')));
                 // This final prefix check guards the resolved path even after the textual checks
                 // pass.

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Text;
 using implement.JsonData;
 using Newtonsoft.Json;
 
@@ -63,5 +64,176 @@ namespace implement.Security
         /// 署名済み payload から名前でパッケージを引く。
         /// </summary>
         public SchemePackageInfo FindPackage(string name) { return SchemeVerifier.FindPackage(Payload, name); }
+    }
+
+    // The signature is checked before anything is compared, so the rollback
+    // floor and the high-water mark are judged off the verified publishIndex.
+    public static class SchemeVerifier
+    {
+        // Open the envelope, prove it names this install, and prove the scheme
+        // it protects is the scheme that was sent.
+        public static bool TryVerify(
+            byte[] schemeBytes,
+            byte[] sigBytes,
+            IList<SigningPublicKey> keys,
+            SchemeExpectation expect,
+            out VerifiedScheme verified,
+            out string reason)
+        {
+            verified = null;
+
+            if (schemeBytes == null || schemeBytes.Length == 0 || schemeBytes.Length > 32 * 1024 * 1024)
+            {
+                reason = "scheme size " + (schemeBytes == null ? 0 : schemeBytes.Length);
+                return false;
+            }
+
+            byte[] payload;
+            string kid;
+            string signatureError;
+            if (!SchemeSignature.TryOpen(sigBytes, keys, out payload, out kid, out signatureError))
+            {
+                reason = signatureError;
+                return false;
+            }
+
+            var sig = SchemeSignature.ParsePayload<SchemeSigPayload>(payload);
+            if (sig == null) { reason = "payload parse"; return false; }
+
+            if (!string.Equals(sig.type, "pclauncher_scheme", StringComparison.Ordinal))
+            {
+                reason = "type=" + (sig.type ?? "(null)");
+                return false;
+            }
+
+            if (!string.Equals(sig.brand, expect.Brand, StringComparison.Ordinal) ||
+                !string.Equals(sig.site, expect.Site, StringComparison.Ordinal))
+            {
+                reason = "scope=" + sig.brand + "/" + sig.site + " expected=" + expect.Brand + "/" + expect.Site;
+                return false;
+            }
+
+            if (expect.PathHash != null && !string.Equals(sig.pathHash, expect.PathHash, StringComparison.OrdinalIgnoreCase))
+            {
+                reason = "pathHash=" + sig.pathHash + " expected=" + expect.PathHash;
+                return false;
+            }
+
+            if (expect.Version != null && !string.Equals(sig.version, expect.Version, StringComparison.Ordinal))
+            {
+                reason = "version=" + sig.version + " expected=" + expect.Version;
+                return false;
+            }
+
+            if (sig.publishIndex <= 0 || sig.publishIndex < expect.FloorIndex)
+            {
+                reason = "publishIndex=" + sig.publishIndex + " floor=" + expect.FloorIndex;
+                return false;
+            }
+
+            var payloadSha256 = SchemeSignature.Sha256Hex(payload);
+
+            // The high-water mark is read after the signature already proved
+            // the envelope is genuine.
+            if (expect.HighWaterMark != null)
+            {
+                var accepted = expect.HighWaterMark(kid);
+                if (accepted.Rejects(sig.publishIndex, payloadSha256))
+                {
+                    reason = "publishIndex=" + sig.publishIndex + " not newer than accepted " + accepted.Index + " kid=" + kid;
+                    return false;
+                }
+            }
+
+            var scheme = sig.scheme;
+            if (scheme == null || !string.Equals(scheme.name, "scheme.json", StringComparison.Ordinal) ||
+                !SchemeSignature.Matches(schemeBytes, scheme))
+            {
+                reason = "scheme.json does not match signed hash";
+                return false;
+            }
+
+            if (!string.Equals(SchemeSignature.Sha1HexUpper(schemeBytes), sig.pathHash, StringComparison.OrdinalIgnoreCase))
+            {
+                reason = "pathHash does not match scheme.json";
+                return false;
+            }
+
+            Scheme parsed;
+            try
+            {
+                parsed = Newtonsoft.Json.JsonConvert.DeserializeObject<Scheme>(
+                    Encoding.UTF8.GetString(schemeBytes).TrimStart('\uFEFF'));
+            }
+            catch (Exception e) { reason = "scheme parse: " + e.GetType().Name; return false; }
+            if (parsed == null || parsed.files == null) { reason = "scheme empty"; return false; }
+
+            if (!string.Equals(parsed.version, sig.version, StringComparison.Ordinal))
+            {
+                reason = "scheme version " + parsed.version + " != signed " + sig.version;
+                return false;
+            }
+
+            var signedFiles = new Dictionary<string, SchemeFileInfo>(StringComparer.OrdinalIgnoreCase);
+            foreach (var fi in parsed.files)
+            {
+                if (fi == null || string.IsNullOrEmpty(fi.file) ||
+                    !SchemeSignature.IsSha256Hex(fi.sha256) || fi.size == null || fi.size.Value < 0)
+                {
+                    reason = "file entry invalid " + (fi?.file ?? "(null)");
+                    return false;
+                }
+                if (!PathGuard.IsSafeRelative(fi.RelativePath))
+                {
+                    reason = "file path invalid " + fi.RelativePath;
+                    return false;
+                }
+                if (signedFiles.ContainsKey(fi.RelativePath) ||
+                    string.Equals(fi.RelativePath, "scheme.json", StringComparison.OrdinalIgnoreCase))
+                {
+                    reason = "file duplicated " + fi.RelativePath;
+                    return false;
+                }
+                signedFiles.Add(fi.RelativePath, fi);
+            }
+
+            // scheme.json is protected by the envelope but not listed inside
+            // itself. Add the signed entry here.
+            signedFiles.Add("scheme.json", new SchemeFileInfo("scheme.json", string.Empty, null, scheme.sha256, scheme.size));
+
+            foreach (var p in sig.packages ?? new List<SchemePackageInfo>())
+            {
+                if (p == null || string.IsNullOrEmpty(p.name) ||
+                    p.name.IndexOfAny(new[] { '/', '\\', ':' }) >= 0 || p.name.Contains("..") ||
+                    p.size <= 0 || !SchemeSignature.IsSha256Hex(p.sha256))
+                {
+                    reason = "package entry invalid " + (p?.name ?? "(null)");
+                    return false;
+                }
+            }
+
+            verified = new VerifiedScheme
+            {
+                Scheme = parsed,
+                Payload = sig,
+                Kid = kid,
+                ContentSha256 = payloadSha256,
+                SchemeBytes = schemeBytes,
+                SigBytes = sigBytes,
+                FilesByPath = signedFiles,
+            };
+
+            reason = null;
+            return true;
+        }
+
+        public static SchemePackageInfo FindPackage(SchemeSigPayload payload, string name)
+        {
+            if (payload?.packages == null) return null;
+            foreach (var p in payload.packages)
+                if (p != null && string.Equals(p.name, name, StringComparison.Ordinal))
+                    return p;
+            return null;
+        }
     }
 }

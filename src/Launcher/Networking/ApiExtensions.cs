@@ -9,9 +9,9 @@ namespace Launcher.Networking
             switch(certType)
             {
                 case ApiDefines.CertType.PassWithPublicKey:
-                    return implement.Networking.ApiDomains.PublicKey;
+                    return implement.Networking.ApiKeys.PublicKeys[0];
                 case ApiDefines.CertType.PassWithPublicKeyAkamai:
-                    return implement.Networking.ApiDomains.PublicKeyAkamai;
+                    return implement.Networking.ApiKeys.PublicKeyAkamai;
                 // None and any unlisted enum value fall through here, so callers receive an empty
                 // key instead of a pinned one.
                 default:

@@ -1,0 +1,40 @@
+using System.Diagnostics;
+using System.IO;
+using implement.Proc;
+using implement.Registry;
+using Xunit;
+
+namespace implement.Tests
+{
+    public class ProcProxyTests
+    {
+        [Fact]
+        public void FindsLauncherByIdAndByRegistry()
+        {
+            string launcher = Path.Combine(TestSupport.NewDir(), "launcher");
+            File.Copy("/bin/sleep", launcher);
+            Process.Start("chmod", "+x " + launcher).WaitForExit();
+            using (Process process = Process.Start(launcher, "30"))
+            {
+                try
+                {
+                    Assert.True(ProcProxy.TryGetLauncherProxy(process.Id, out ProcProxy proxy));
+                    Assert.True(proxy.IsRunning);
+                    Assert.Equal(process.Id, proxy.Id);
+
+                    Assert.True(RegistryHelper.Core.TrySetString("LAUNCHER_PROC_ID", process.Id.ToString()));
+                    Assert.True(ProcProxy.TryGetLauncherProxy(out proxy));
+                    Assert.Equal(process.Id, proxy.Id);
+
+                    Assert.False(ProcProxy.TryGetLauncherProxy(Process.GetCurrentProcess().Id, out proxy));
+                    Assert.Equal(-1, proxy.Id);
+                    Assert.False(proxy.IsRunning);
+                }
+                finally
+                {
+                    process.Kill();
+                }
+            }
+        }
+    }
+}
