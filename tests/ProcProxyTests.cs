@@ -13,7 +13,6 @@ namespace implement.Tests
         {
             string launcher = Path.Combine(TestSupport.NewDir(), "launcher");
             File.Copy("/bin/sleep", launcher);
-            Process.Start("chmod", "+x " + launcher).WaitForExit();
             using (Process process = Process.Start(launcher, "30"))
             {
                 try
