@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Threading.Tasks;
 using Launcher.Networking;
 using implement.Networking;
@@ -49,9 +50,13 @@ namespace implement.Tests
         public async Task BulkGetReturnsFirstNonBlankBodyInUrlOrder()
         {
             using (var server = new TestServer(r =>
-                r.Url.AbsolutePath == "/blank" ? Tuple.Create(200, " ") :
-                r.Url.AbsolutePath == "/fail" ? Tuple.Create(500, "error") :
-                Tuple.Create(200, r.Url.AbsolutePath)))
+            {
+                if (r.Url.AbsolutePath == "/two")
+                    Thread.Sleep(1000);
+                return r.Url.AbsolutePath == "/blank" ? Tuple.Create(200, " ") :
+                    r.Url.AbsolutePath == "/fail" ? Tuple.Create(500, "error") :
+                    Tuple.Create(200, r.Url.AbsolutePath);
+            }))
             {
                 string body = await Api.GetStringBulkAsync(
                     new[] { server.Url + "blank", server.Url + "fail", server.Url + "one", server.Url + "two" }, 5);

@@ -171,19 +171,30 @@ namespace implement.Tests
                     try
                     {
                         HttpListenerContext context = _listener.GetContext();
-                        using (var reader = new StreamReader(context.Request.InputStream))
-                            lock (Bodies) { Bodies.Add(reader.ReadToEnd()); Requests.Add(context.Request); }
-                        Tuple<int, string> answer = handler(context.Request);
-                        byte[] body = TestSupport.Utf8.GetBytes(answer.Item2);
-                        context.Response.StatusCode = answer.Item1;
-                        context.Response.OutputStream.Write(body, 0, body.Length);
-                        context.Response.Close();
+                        ThreadPool.QueueUserWorkItem(_ => Serve(context, handler));
                     }
                     catch (Exception)
                     {
                     }
                 }
             }) { IsBackground = true }.Start();
+        }
+
+        private void Serve(HttpListenerContext context, Func<HttpListenerRequest, Tuple<int, string>> handler)
+        {
+            try
+            {
+                using (var reader = new StreamReader(context.Request.InputStream))
+                    lock (Bodies) { Bodies.Add(reader.ReadToEnd()); Requests.Add(context.Request); }
+                Tuple<int, string> answer = handler(context.Request);
+                byte[] body = TestSupport.Utf8.GetBytes(answer.Item2);
+                context.Response.StatusCode = answer.Item1;
+                context.Response.OutputStream.Write(body, 0, body.Length);
+                context.Response.Close();
+            }
+            catch (Exception)
+            {
+            }
         }
 
         public void Dispose()
