@@ -171,7 +171,7 @@ namespace implement.Tests
                     try
                     {
                         HttpListenerContext context = _listener.GetContext();
-                        ThreadPool.QueueUserWorkItem(_ => Serve(context, handler));
+                        new Thread(() => Serve(context, handler)) { IsBackground = true }.Start();
                     }
                     catch (Exception)
                     {
