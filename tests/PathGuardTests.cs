@@ -25,6 +25,8 @@ namespace implement.Tests
             string root = TestSupport.NewDir();
             Assert.True(PathGuard.TryResolve(root, "dir/file.dll", out string full));
             Assert.StartsWith(Path.GetFullPath(root), full);
+            Assert.True(PathGuard.TryResolve(root + Path.DirectorySeparatorChar, "dir/file.dll", out string fromSlashedRoot));
+            Assert.Equal(full, fromSlashedRoot);
             Directory.CreateDirectory(Path.Combine(root, "dir"));
             File.WriteAllText(full, "x");
             Assert.True(File.Exists(Path.Combine(root, "dir", "file.dll")));

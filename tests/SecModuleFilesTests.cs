@@ -53,6 +53,8 @@ namespace implement.Tests
             string root = TestSupport.NewDir();
             Assert.True(SecModuleFiles.TryResolve(root, Entry("m.dll", SchemeSignature.Sha256Hex(Dll)), out string full, out string error), error);
             Assert.Equal(Path.Combine(root, "AlraNo_Data", "Plugins", "x86_64", "m.dll"), full);
+            Assert.True(SecModuleFiles.TryResolve(root + Path.DirectorySeparatorChar, Entry("m.dll", SchemeSignature.Sha256Hex(Dll)), out string fromSlashedRoot, out error), error);
+            Assert.Equal(full, fromSlashedRoot);
 
             Assert.False(SecModuleFiles.TryResolve(root, Entry("sub/m.dll", SchemeSignature.Sha256Hex(Dll)), out full, out error));
             Assert.StartsWith("invalid installPath", error);

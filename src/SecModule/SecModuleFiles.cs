@@ -203,7 +203,7 @@ namespace implement.SecModule
 
             try
             {
-                var full = Path.GetFullPath(root).TrimEnd('\\') + Path.DirectorySeparatorChar;
+                var full = Path.GetFullPath(root).TrimEnd('\\', Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 var candidate = Path.GetFullPath(Path.Combine(full, entry.installPath.Replace('/', '\\')));
                 if (!candidate.StartsWith(full, StringComparison.OrdinalIgnoreCase))
                 {

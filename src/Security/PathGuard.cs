@@ -45,7 +45,7 @@ namespace implement.Security
             {
                 // The trailing separator stops a sibling such as "root2" from matching the prefix
                 // of "root".
-                string rootFull = Path.GetFullPath(root).TrimEnd('\\') + Path.DirectorySeparatorChar;
+                string rootFull = Path.GetFullPath(root).TrimEnd('\\', Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 string candidate = Path.GetFullPath(Path.Combine(rootFull, relative.Replace('/', '\\')));
                 // This final prefix check guards the resolved path even after the textual checks
                 // pass.
