@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using implement.Proc;
 using implement.Registry;
 using Xunit;
@@ -17,6 +18,7 @@ namespace implement.Tests
             {
                 try
                 {
+                    SpinWait.SpinUntil(() => Process.GetProcessById(process.Id).ProcessName == "launcher", 5000);
                     Assert.True(ProcProxy.TryGetLauncherProxy(process.Id, out ProcProxy proxy));
                     Assert.True(proxy.IsRunning);
                     Assert.Equal(process.Id, proxy.Id);
