@@ -53,8 +53,10 @@ namespace implement.Registry
         {
             try
             {
-                var registry = Registry.CreateSubKey(_path);
-                registry?.SetValue(Encode(name), Encode(value));
+                using (var registry = Registry.CreateSubKey(_path))
+                {
+                    registry?.SetValue(Encode(name), Encode(value));
+                }
                 return true;
             }
             catch
@@ -81,9 +83,11 @@ namespace implement.Registry
         {
             try
             {
-                var registry = Registry.CreateSubKey(_path, false);
-                var value = registry?.GetValue(Encode(name));
-                return value == null ? string.Empty : Decode(value.ToString());
+                using (var registry = Registry.CreateSubKey(_path, false))
+                {
+                    var value = registry?.GetValue(Encode(name));
+                    return value == null ? string.Empty : Decode(value.ToString());
+                }
             }
             catch
             {
@@ -95,8 +99,10 @@ namespace implement.Registry
         {
             try
             {
-                var registryKey = Registry.CreateSubKey(_path);
-                return registryKey?.ValueCount > 0;
+                using (var registryKey = Registry.CreateSubKey(_path))
+                {
+                    return registryKey?.ValueCount > 0;
+                }
             }
             catch
             {
@@ -118,8 +124,10 @@ namespace implement.Registry
 
         public RegistryInfo CollectInfo()
         {
-            var registry = Registry.CreateSubKey(_path, false);
-            return RegistryInfo.Collect(registry, _encodingType);
+            using (var registry = Registry.CreateSubKey(_path, false))
+            {
+                return RegistryInfo.Collect(registry, _encodingType);
+            }
         }
 
         [Serializable]
