@@ -103,7 +103,7 @@ namespace implement.Rum
         public RumLogData AddObject(object obj)
         {
             if (obj == null) return this;
-            RawData = JsonConvert.SerializeObject(obj, Implement.Implement.Networking.Rum.JsonConfig.PrivateInfoExcludeSettings);
+            RawData = JsonConvert.SerializeObject(obj, JsonConfig.PrivateInfoExcludeSettings);
             return SetType(obj.GetType());
         }
 

@@ -4,7 +4,7 @@ using System.Reflection;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 
-namespace Implement.Implement.Networking.Rum
+namespace implement.Rum
 {
     public static class JsonConfig
     {
