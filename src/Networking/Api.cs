@@ -48,7 +48,7 @@ namespace implement.Networking
                 new Rum.RumLogData("POST", request.ToString_Short(), Rum.EventState.Failed, Rum.LogLevel.ERROR)
                     .AddMessage("url null or empty!")
                     .Append();
-                return ApiResult<TResponse>.Failrue();
+                return ApiResult<TResponse>.Failure();
             }
 
             // The request Path is appended to the base url as plain text, so the url must end
@@ -60,7 +60,7 @@ namespace implement.Networking
                 new Rum.RumLogData("POST", request.ToString_Short(), Rum.EventState.Failed, Rum.LogLevel.ERROR)
                     .AddMessage("uri null or empty!")
                     .Append();
-                return ApiResult<TResponse>.Failrue();
+                return ApiResult<TResponse>.Failure();
             }
 
             try
@@ -95,7 +95,7 @@ namespace implement.Networking
                             .AddProperty("ErrorCode", response.StatusCode.ToString())
                             .Append();
 
-                        return ApiResult<TResponse>.Failrue();
+                        return ApiResult<TResponse>.Failure();
                     }
 
                     response.EnsureSuccessStatusCode();
@@ -121,7 +121,7 @@ namespace implement.Networking
                     .Append();
             }
 
-            return ApiResult<TResponse>.Failrue();
+            return ApiResult<TResponse>.Failure();
         }
 
         /// <summary>
@@ -203,7 +203,7 @@ namespace implement.Networking
             return results[0].Result.Result;
         }
 
-        private static async Task<ApiResult<string>> GetTextAsync(string uri, float timoutSec)
+        private static async Task<ApiResult<string>> GetTextAsync(string uri, float timeoutSec)
         {
             if (string.IsNullOrEmpty(uri))
             {
@@ -211,14 +211,14 @@ namespace implement.Networking
                 new Rum.RumLogData("GET", "GetTextAsync", Rum.EventState.Failed, Rum.LogLevel.ERROR)
                     .AddMessage("url null or empty!")
                     .Append();
-                return ApiResult<string>.Failrue();
+                return ApiResult<string>.Failure();
             }
 
             try
             {
                 using (var client = new HttpClient())
                 {
-                    client.Timeout = TimeSpan.FromSeconds(timoutSec);
+                    client.Timeout = TimeSpan.FromSeconds(timeoutSec);
 
                     Logger.Log(uri);
 
@@ -246,7 +246,7 @@ namespace implement.Networking
                     .Append();
             }
 
-            return ApiResult<string>.Failrue();
+            return ApiResult<string>.Failure();
         }
         
         /// <summary>
@@ -267,7 +267,7 @@ namespace implement.Networking
             private static ApiResult<T> _failure = new ApiResult<T>(succeeded: false, result: default);
 
             public static ApiResult<T> Success(T success) => new ApiResult<T>(succeeded: true, success);
-            public static ApiResult<T> Failrue() => ApiResult<T>._failure;
+            public static ApiResult<T> Failure() => ApiResult<T>._failure;
         }
     }
 }
