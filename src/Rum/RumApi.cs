@@ -20,7 +20,7 @@ namespace implement.Rum
             }
 
             public string ToString_Short() => "Rum";
-            public RumApi.Request AddRange(params RumLogData[] datas)
+            public Request AddRange(params RumLogData[] datas)
             {
                 Data.AddRange(datas);
                 return this;
@@ -32,7 +32,7 @@ namespace implement.Rum
         {
         }
 
-        public static bool PutRum(this RumApi.Request request, string apiKey, out Response response)
+        public static bool PutRum(this Request request, string apiKey, out Response response)
         {
             response = null;
             string url = RumConfig.Url + RumStaticFields.Path;
@@ -50,7 +50,7 @@ namespace implement.Rum
                 webRequest.Timeout = 30000;
                 using (StreamWriter streamWriter = new StreamWriter(webRequest.GetRequestStream()))
                 {
-                    streamWriter.Write(JsonConvert.SerializeObject((object)request, Formatting.Indented));
+                    streamWriter.Write(JsonConvert.SerializeObject(request, Formatting.Indented));
                 }
                 using (WebResponse webResponse = webRequest.GetResponse())
                 {

@@ -16,7 +16,7 @@ namespace implement.Rum
             lock (_lock)
             {
                 rumRequest = _request;
-                _request = (RumApi.Request)null;
+                _request = null;
             }
             if (rumRequest == null)
                 return;
@@ -50,14 +50,14 @@ namespace implement.Rum
                 else
                     logData.DeviceId = RumStaticFields.DeviceID;
 
-                Logger.Log(JsonConvert.SerializeObject((object)new RumApi.Request(new RumLogData[] { logData })));
+                Logger.Log(JsonConvert.SerializeObject(new RumApi.Request(new RumLogData[] { logData })));
 
-                lock (RumExtensions._lock)
+                lock (_lock)
                 {
-                    if (RumExtensions._request == null)
-                        RumExtensions._request = new RumApi.Request(new RumLogData[] { logData });
+                    if (_request == null)
+                        _request = new RumApi.Request(new RumLogData[] { logData });
                     else
-                        RumExtensions._request.AddRange(new RumLogData[] { logData });
+                        _request.AddRange(new RumLogData[] { logData });
                 }
             }
             catch (Exception ex)

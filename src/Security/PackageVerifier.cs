@@ -24,7 +24,7 @@ namespace implement.Security
             if (data == null || data.Length != package.size)
             {
                 reason = string.Format(CultureInfo.InvariantCulture, "package size {0} expected {1}",
-                    data == null ? 0L : (long)data.Length, package.size);
+                    data == null ? 0L : data.Length, package.size);
                 return false;
             }
             if (!string.Equals(SchemeSignature.Sha256Hex(data), package.sha256, StringComparison.Ordinal))

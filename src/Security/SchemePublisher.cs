@@ -72,7 +72,7 @@ namespace implement.Security
             { error = "scheme has no files/version"; return false; }
             // Every file needs a lowercase sha256 and a size, because PackageVerifier and
             // FindMismatches rely on both.
-            if (scheme.files.Any(f => !SchemeSignature.IsSha256Hex(f.sha256) || (long?)f.size == null))
+            if (scheme.files.Any(f => !SchemeSignature.IsSha256Hex(f.sha256) || f.size == null))
             { error = "scheme lacks sha256/size - make_patch.exe is older than the signing build"; return false; }
 
             List<SchemePackageInfo> packages;

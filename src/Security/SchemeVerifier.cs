@@ -162,7 +162,7 @@ namespace implement.Security
             Scheme parsed;
             try
             {
-                parsed = Newtonsoft.Json.JsonConvert.DeserializeObject<Scheme>(
+                parsed = JsonConvert.DeserializeObject<Scheme>(
                     Encoding.UTF8.GetString(schemeBytes).TrimStart('\uFEFF'));
             }
             catch (Exception e) { reason = "scheme parse: " + e.GetType().Name; return false; }
