@@ -1,4 +1,5 @@
 using implement.Log;
+using implement.Networking;
 using implement.Registry;
 using Newtonsoft.Json;
 using System;
@@ -23,7 +24,7 @@ namespace implement.Rum
 
             bool success = false;
             try {
-                success = rumRequest.PutRum("YOUR_RUM_API_KEY", out RumApi.Response _);
+                success = rumRequest.PutRum(ApiKeys.Rum, out RumApi.Response _);
             }
             catch (Exception ex)
             {

@@ -82,7 +82,7 @@ namespace implement.Security
         {
             verified = null;
 
-            if (schemeBytes == null || schemeBytes.Length == 0 || schemeBytes.Length > 32 * 1024 * 1024)
+            if (schemeBytes == null || schemeBytes.Length == 0 || schemeBytes.Length > SchemeSignature.MaxSchemeBytes)
             {
                 reason = "scheme size " + (schemeBytes == null ? 0 : schemeBytes.Length);
                 return false;
@@ -100,7 +100,7 @@ namespace implement.Security
             var sig = SchemeSignature.ParsePayload<SchemeSigPayload>(payload);
             if (sig == null) { reason = "payload parse"; return false; }
 
-            if (!string.Equals(sig.type, "pclauncher_scheme", StringComparison.Ordinal))
+            if (!string.Equals(sig.type, SchemeSignature.Type, StringComparison.Ordinal))
             {
                 reason = "type=" + (sig.type ?? "(null)");
                 return false;
@@ -146,7 +146,7 @@ namespace implement.Security
             }
 
             var scheme = sig.scheme;
-            if (scheme == null || !string.Equals(scheme.name, "scheme.json", StringComparison.Ordinal) ||
+            if (scheme == null || !string.Equals(scheme.name, SchemeSignature.SchemeFileName, StringComparison.Ordinal) ||
                 !SchemeSignature.Matches(schemeBytes, scheme))
             {
                 reason = "scheme.json does not match signed hash";
@@ -189,7 +189,7 @@ namespace implement.Security
                     return false;
                 }
                 if (signedFiles.ContainsKey(fi.RelativePath) ||
-                    string.Equals(fi.RelativePath, "scheme.json", StringComparison.OrdinalIgnoreCase))
+                    string.Equals(fi.RelativePath, SchemeSignature.SchemeFileName, StringComparison.OrdinalIgnoreCase))
                 {
                     reason = "file duplicated " + fi.RelativePath;
                     return false;
@@ -199,7 +199,7 @@ namespace implement.Security
 
             // scheme.json is protected by the envelope but not listed inside
             // itself. Add the signed entry here.
-            signedFiles.Add("scheme.json", new SchemeFileInfo("scheme.json", string.Empty, null, scheme.sha256, scheme.size));
+            signedFiles.Add(SchemeSignature.SchemeFileName, new SchemeFileInfo(SchemeSignature.SchemeFileName, string.Empty, null, scheme.sha256, scheme.size));
 
             foreach (var p in sig.packages ?? new List<SchemePackageInfo>())
             {
