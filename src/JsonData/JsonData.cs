@@ -59,7 +59,7 @@ namespace implement.JsonData
             {
                 if (jsonFile == null)
                 {
-                    Logger.LogWarning($"json file null!");
+                    Logger.LogWarning("json file null!");
                     return false;
                 }
 
@@ -92,7 +92,7 @@ namespace implement.JsonData
             {
                 if (json == null || json.Length == 0)
                 {
-                    Logger.LogError($"json data null or empty!");
+                    Logger.LogError("json data null or empty!");
                     return false;
                 }
                 

@@ -1,5 +1,3 @@
-using Launcher.Networking;
-
 namespace Launcher.Networking
 {
     public static class ApiExtensions
