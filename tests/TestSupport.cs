@@ -13,7 +13,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
-// The jobs share static state (the telemetry queue, the log, the registry), so tests run one at a time.
+// The library keeps static state (the telemetry queue, the log, the registry), so tests run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace implement.Tests
